@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.IO.Compression;
 internal static class Launcher {
-    private const string PayloadHash = "930529ca12f59e5b5612c7cc8bf2488c10b1944d91beb3c5246d1f45ee221380";
+    private const string PayloadHash = "892e2162c55ffd742d0718e906a989dd3bd7baf9123034478af02a882efbcecc";
     private const string Release = "3.0.1";
     [STAThread] private static int Main(string[] args) {
         Application.EnableVisualStyles();

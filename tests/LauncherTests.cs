@@ -23,6 +23,7 @@ public class LauncherTests : IDisposable {
         }
     }
     string Log => File.ReadAllText(Directory.GetFiles(data, "launcher.log", SearchOption.AllDirectories).Single());
+    string Backup => Regex.Match(Log, "备份：(.+)").Groups[1].Value.Trim();
     public void Dispose() { if (Directory.Exists(data)) Directory.Delete(data, true); }
 
     [Fact] public void InstallPutsModelsIntoDefaultRoot() {
@@ -36,8 +37,7 @@ public class LauncherTests : IDisposable {
         Assert.Equal(0, Run("--install-root", root));
         File.WriteAllText(Path.Combine(root, "first.txt"), "");
         Assert.Equal(0, Run("--install-root", root));
-        string backup = Regex.Match(Log, "备份：(.+)").Groups[1].Value.Trim();
-        Assert.True(File.Exists(Path.Combine(backup, "first.txt")));
+        Assert.True(File.Exists(Path.Combine(Backup, "first.txt")));
         Assert.Equal(2, Directory.GetFiles(root).Length);
     }
     [Fact] public void UnknownOptionGives1() {
@@ -54,5 +54,29 @@ public class LauncherTests : IDisposable {
             Assert.Equal("安装器已经启动，请等待当前安装窗口。", shown);
             mutex.ReleaseMutex();
         }
+    }
+    [Fact] public void PrepareOnlyChangesNothing() {
+        string root = Path.Combine(data, "models");
+        Assert.Equal(0, Run("--prepare-only", "--install-root", root));
+        Assert.False(Directory.Exists(root));
+    }
+    [Fact] public void UninstallMovesRootAsideThenGives2() {
+        string root = Path.Combine(data, "models");
+        Assert.Equal(0, Run("--install-root", root));
+        Assert.Equal(0, Run("--uninstall", "--install-root", root));
+        Assert.False(Directory.Exists(root));
+        Assert.Equal(2, Run("--uninstall", "--install-root", root));
+        Assert.Null(shown);
+    }
+    [Fact] public void RollbackRestoresLoggedBackup() {
+        string root = Path.Combine(data, "models");
+        Assert.Equal(0, Run("--install-root", root));
+        Assert.Equal(0, Run("--uninstall", "--install-root", root));
+        Assert.Equal(0, Run("--rollback", Backup, "--install-root", root));
+        Assert.Equal(2, Directory.GetFiles(root).Length);
+    }
+    [Fact] public void RollbackFromMissingFolderGives1() {
+        Assert.Equal(1, Run("--rollback", Path.Combine(data, "missing")));
+        Assert.Contains("launcher.log", shown);
     }
 }

@@ -23,6 +23,7 @@ public class LauncherTests : IDisposable {
         }
     }
     string Log => File.ReadAllText(Directory.GetFiles(data, "launcher.log", SearchOption.AllDirectories).Single());
+    string Root => Path.Combine(data, "models");
     string Backup => Regex.Match(Log, "备份：(.+)").Groups[1].Value.Trim();
     public void Dispose() { if (Directory.Exists(data)) Directory.Delete(data, true); }
 
@@ -33,12 +34,11 @@ public class LauncherTests : IDisposable {
         Assert.Null(shown);
     }
     [Fact] public void SecondInstallMovesFirstToLoggedBackup() {
-        string root = Path.Combine(data, "models");
-        Assert.Equal(0, Run("--install-root", root));
-        File.WriteAllText(Path.Combine(root, "first.txt"), "");
-        Assert.Equal(0, Run("--install-root", root));
+        Assert.Equal(0, Run("--install-root", Root));
+        File.WriteAllText(Path.Combine(Root, "first.txt"), "");
+        Assert.Equal(0, Run("--install-root", Root));
         Assert.True(File.Exists(Path.Combine(Backup, "first.txt")));
-        Assert.Equal(2, Directory.GetFiles(root).Length);
+        Assert.Equal(2, Directory.GetFiles(Root).Length);
     }
     [Fact] public void UnknownOptionGives1() {
         Assert.Equal(1, Run("--bogus"));
@@ -56,24 +56,21 @@ public class LauncherTests : IDisposable {
         }
     }
     [Fact] public void PrepareOnlyChangesNothing() {
-        string root = Path.Combine(data, "models");
-        Assert.Equal(0, Run("--prepare-only", "--install-root", root));
-        Assert.False(Directory.Exists(root));
+        Assert.Equal(0, Run("--prepare-only", "--install-root", Root));
+        Assert.False(Directory.Exists(Root));
     }
     [Fact] public void UninstallMovesRootAsideThenGives2() {
-        string root = Path.Combine(data, "models");
-        Assert.Equal(0, Run("--install-root", root));
-        Assert.Equal(0, Run("--uninstall", "--install-root", root));
-        Assert.False(Directory.Exists(root));
-        Assert.Equal(2, Run("--uninstall", "--install-root", root));
+        Assert.Equal(0, Run("--install-root", Root));
+        Assert.Equal(0, Run("--uninstall", "--install-root", Root));
+        Assert.False(Directory.Exists(Root));
+        Assert.Equal(2, Run("--uninstall", "--install-root", Root));
         Assert.Null(shown);
     }
     [Fact] public void RollbackRestoresLoggedBackup() {
-        string root = Path.Combine(data, "models");
-        Assert.Equal(0, Run("--install-root", root));
-        Assert.Equal(0, Run("--uninstall", "--install-root", root));
-        Assert.Equal(0, Run("--rollback", Backup, "--install-root", root));
-        Assert.Equal(2, Directory.GetFiles(root).Length);
+        Assert.Equal(0, Run("--install-root", Root));
+        Assert.Equal(0, Run("--uninstall", "--install-root", Root));
+        Assert.Equal(0, Run("--rollback", Backup, "--install-root", Root));
+        Assert.Equal(2, Directory.GetFiles(Root).Length);
     }
     [Fact] public void RollbackFromMissingFolderGives1() {
         Assert.Equal(1, Run("--rollback", Path.Combine(data, "missing")));

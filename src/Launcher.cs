@@ -75,8 +75,8 @@ internal static class Launcher {
         // A quote or line break would split or end the argument, so such values abort the run with
         // exit code 1.
         if (value.IndexOf('"') >= 0 || value.IndexOf('\r') >= 0 || value.IndexOf('\n') >= 0) throw new InvalidOperationException("路径参数格式不正确。");
-        // A trailing backslash would escape the closing quote on the command line, so it is
-        // trimmed. For example, C:\dir\ becomes "C:\dir".
-        return '"' + value.TrimEnd('\\') + '"';
+        // A trailing backslash would escape the closing quote on the command line, so trailing
+        // backslashes are doubled. For example, C:\ becomes "C:\\".
+        return '"' + value + value.Substring(value.TrimEnd('\\').Length) + '"';
     }
 }
